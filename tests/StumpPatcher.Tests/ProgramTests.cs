@@ -91,10 +91,9 @@ namespace StumpPatcher.Tests
             int length = BitConverter.ToInt32(index, (10 * blockHeight + 20) * 12 + 4);
             return string.Join("|", Enumerable.Range(0, Math.Max(0, length) / 7).Select(i =>
             {
-                int id = BitConverter.ToUInt16(statics, start + i * 7);
-                return (id >= 0x0E56 && id <= 0x0E59 ? "stump" : id.ToString()) + " " + statics[start + i * 7 + 2] + " " +
-                    statics[start + i * 7 + 3] + " " + (sbyte)statics[start + i * 7 + 4] + " " +
-                    BitConverter.ToInt16(statics, start + i * 7 + 5);
+                int at = start + i * 7, id = BitConverter.ToUInt16(statics, at);
+                return (id >= 0x0E56 && id <= 0x0E59 ? "stump" : id.ToString()) + " " + statics[at + 2] + " " +
+                    statics[at + 3] + " " + (sbyte)statics[at + 4] + " " + BitConverter.ToInt16(statics, at + 5);
             }));
         }
 
