@@ -220,8 +220,8 @@ namespace StumpPatcher
                         // One flag per cell of this 8x8 block, so each cell gets at most one
                         // stump. Any later matching tile in a cell that already has one is
                         // dropped. A fresh array per block resets the flags.
-                        bool[,] damn = new bool[8, 8];
-                        for (int i = 0; i < 8; i++) for (int j = 0; j < 8; j++) damn[i, j] = false;
+                        bool[,] has_stump = new bool[8, 8];
+                        for (int i = 0; i < 8; i++) for (int j = 0; j < 8; j++) has_stump[i, j] = false;
 
                         for(int x1=0;x1<8;x1++)
                         {
@@ -251,7 +251,7 @@ namespace StumpPatcher
                                             continue;
                                         }
 
-                                        if (!damn[x1, y1])
+                                        if (!has_stump[x1, y1])
                                         {
                                             // The stump list must not be empty. Next(0) returns 0,
                                             // and indexing an empty array throws.
@@ -261,7 +261,7 @@ namespace StumpPatcher
                                             // unless it is below ground.
                                             blocks[x1][y1][i].Z = ground_z + 1;
                                             count++;
-                                            damn[x1, y1] = true;
+                                            has_stump[x1, y1] = true;
                                         }
                                         else
                                         {
@@ -276,12 +276,12 @@ namespace StumpPatcher
                                     // dropped as a second match.
                                     if (_ReplaceIDs.Contains(blocks[x1][y1][i].ID))
                                     {
-                                        if (!damn[x1, y1])
+                                        if (!has_stump[x1, y1])
                                         {
                                             blocks[x1][y1][i].ID = _StumpID[_Rnd.Next(_StumpID.Length)];
                                             if (blocks[x1][y1][i].Z < ground_z) blocks[x1][y1][i].Z = ground_z + 1;
                                             count++;
-                                            damn[x1, y1] = true;
+                                            has_stump[x1, y1] = true;
                                         }
                                         else
                                         {
