@@ -242,7 +242,7 @@ namespace StumpPatcher
                                     if (_RemoveIDs.Contains(tile.ID))
                                     {
                                         // The item table is indexed directly by tile ID.
-                                        var item = Ultima.TileData.ItemTable[(int)tile.ID];
+                                        var item = Ultima.TileData.ItemTable[tile.ID];
                                         if (!item.Impassable)
                                         {
                                             removed++;
