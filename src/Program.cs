@@ -113,7 +113,7 @@ namespace StumpPatcher
             Console.WriteLine("Starting to convert map files...");
 
             // A map is converted only when its statics file is present, so partial installs work.
-            if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\statics0.mul"))
+            if (File.Exists(path + "\\statics0.mul"))
             {
                 Console.WriteLine("Converting Felucca...");
                 Convert(Ultima.Map.Felucca);
