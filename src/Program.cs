@@ -63,7 +63,7 @@ namespace StumpPatcher
 			3148, 18324, 18323,
         };
 
-        public static ushort[] _StumpID = new ushort[]
+        public static ushort[] _StumpIDs = new ushort[]
         { 
             0x0E57,
             0x0E59,
@@ -190,9 +190,9 @@ namespace StumpPatcher
                 using (var reader = new XmlTextReader(new FileStream(path, FileMode.Open)))
                 {
                     reader.XmlResolver = null;
-                    _StumpID = (ushort[])xml.Deserialize(reader);
+                    _StumpIDs = (ushort[])xml.Deserialize(reader);
                 }
-                Console.WriteLine("Loaded overriden stump IDs. Count: " + _StumpID.Length);
+                Console.WriteLine("Loaded overriden stump IDs. Count: " + _StumpIDs.Length);
             }
         }
 
@@ -255,7 +255,7 @@ namespace StumpPatcher
                                         {
                                             // The stump list must not be empty. Next(0) returns 0,
                                             // and indexing an empty array throws.
-                                            blocks[x1][y1][i].ID = _StumpID[_Rnd.Next(_StumpID.Length)];
+                                            blocks[x1][y1][i].ID = _StumpIDs[_Rnd.Next(_StumpIDs.Length)];
                                             // Remove-list stumps are always moved to one above the
                                             // land height. Replace-list stumps keep their own Z
                                             // unless it is below ground.
@@ -278,7 +278,7 @@ namespace StumpPatcher
                                     {
                                         if (!has_stump[x1, y1])
                                         {
-                                            blocks[x1][y1][i].ID = _StumpID[_Rnd.Next(_StumpID.Length)];
+                                            blocks[x1][y1][i].ID = _StumpIDs[_Rnd.Next(_StumpIDs.Length)];
                                             if (blocks[x1][y1][i].Z < ground_z) blocks[x1][y1][i].Z = ground_z + 1;
                                             count++;
                                             has_stump[x1, y1] = true;
