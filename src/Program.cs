@@ -330,18 +330,17 @@ namespace StumpPatcher
         }
 
         /// <summary>
-        /// Returns true when the given cell of block (x, y) holds any replace-list tile. It does
-        /// not consult the impassable flag.
+        /// Returns true when the given cell of block (x, y) holds any replace-list tile.
         /// </summary>
-        private static bool HasImpassable(int x, int y, int block_x, int block_y, Map map)
+        private static bool HasReplaceTile(int x, int y, int cell_x, int cell_y, Map map)
         {
             var blocks = map.Tiles.GetStaticBlock(x, y, true);
 
             if (blocks != null)
             {
-                for (int i = 0; i < blocks[block_x][block_y].Length; i++)
+                for (int i = 0; i < blocks[cell_x][cell_y].Length; i++)
                 {
-                    if( _ReplaceIDs.Contains(blocks[block_x][block_y][i].ID)) return true;
+                    if( _ReplaceIDs.Contains(blocks[cell_x][cell_y][i].ID)) return true;
                 }
             }
 
